@@ -1,0 +1,12 @@
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace TalriZa
+{
+ /// <summary>
+ /// Icon identifiers; None comes first, so it is the enum's default value.
+ /// </summary>
+ internal enum Glyph { None, Picture, Moon, Sun, Lock, Logout, Help, Download, Folder, Tool }
+
+}
