@@ -459,7 +459,7 @@ namespace TalriZa {
                 f.FormClosed += (s, e) => {
                     if (f.Applied) {
                         SetAdmin(false);
-                        status = "Desktop-Text gespeichert: „" + Config.DesktopLabelText() + "“.";
+                        status = "Desktop-Text gespeichert: „" + Settings.LabelText + "“.";
                         statusColor = Theme.Muted;
                         Invalidate();
                     }

@@ -71,8 +71,8 @@ namespace TalriZa
    var ap=(AdminPanel)f.GetType().GetField("adminPanel",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(f);
    ap.ShowPage(1); Application.DoEvents(); Snap(f,Path.Combine(dir,"prev-wartung.png"));
    ap.ShowPage(4); Application.DoEvents(); Snap(f,Path.Combine(dir,"prev-admin2.png"));
-   ap.ShowPage(1); Application.DoEvents(); Snap(f,Path.Combine(dir,"prev-admin-dl.png"));
-   ap.ShowPage(2); Application.DoEvents(); Snap(f,Path.Combine(dir,"prev-admin-fo.png"));
+   ap.ShowPage(2); Application.DoEvents(); Snap(f,Path.Combine(dir,"prev-admin-dl.png"));
+   ap.ShowPage(3); Application.DoEvents(); Snap(f,Path.Combine(dir,"prev-admin-fo.png"));
    ap.ShowPage(0); Application.DoEvents();
    using(Bitmap bmp=SplashForm.RenderBase(Config.Tips[0])) using(Bitmap small=SplashForm.RenderFrame(bmp,0.62,3.0)) small.Save(Path.Combine(dir,"prev-splash.png"));
    f.GetType().GetMethod("SetAdmin",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).Invoke(f,new object[]{false});
