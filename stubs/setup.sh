@@ -56,11 +56,15 @@ grep -q "talriza.example" /etc/hosts || echo "127.0.0.1 talriza.example" >> /etc
 cert-sync --quiet --user /etc/talriza-stub/server.crt >/dev/null 2>&1 || true
 if ! python3 -c "import socket; socket.create_connection(('127.0.0.1', 443), 1)" 2>/dev/null; then
   nohup python3 stubs/server.py "$TALRIZA_SERVER_DIR" /etc/talriza-stub/server.crt /etc/talriza-stub/server.key >/dev/null 2>&1 &
-  sleep 1
+  for i in $(seq 50); do python3 -c "import socket; socket.create_connection(('127.0.0.1', 443), 1)" 2>/dev/null && break; sleep 0.2; done
 fi
 
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:99
-  [ -e /tmp/.X11-unix/X99 ] || { Xvfb :99 -screen 0 1600x1000x24 >/dev/null 2>&1 & sleep 1; }
+  if ! pgrep -x Xvfb >/dev/null; then
+    rm -f /tmp/.X99-lock /tmp/.X11-unix/X99
+    Xvfb :99 -screen 0 1600x1000x24 >/dev/null 2>&1 &
+    for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.2; done
+  fi
   pgrep -x trayer >/dev/null || { trayer --edge bottom --align right --widthtype request --height 32 >/dev/null 2>&1 & }
 fi

@@ -21,11 +21,14 @@ namespace TalriZa.Tests
         public void Start_ShowsPanel_OrSplashAtAutostart()
         {
             var manual = new TrayApp(false, new EventWaitHandle(false, EventResetMode.AutoReset));
-            Assert.True(H.Get<MainForm>(manual, "main").Visible);
             var auto = new TrayApp(true, new EventWaitHandle(false, EventResetMode.AutoReset));
-            Assert.False(H.Get<MainForm>(auto, "main").Visible);
-            Assert.Contains(Application.OpenForms.Cast<Form>(), f => f is SplashForm);
-            H.Call(manual, "ExitApp"); H.Call(auto, "ExitApp");
+            try
+            {
+                Assert.True(H.Get<MainForm>(manual, "main").Visible);
+                Assert.False(H.Get<MainForm>(auto, "main").Visible);
+                Assert.Contains(Application.OpenForms.Cast<Form>(), f => f is SplashForm);
+            }
+            finally { H.Call(manual, "ExitApp"); H.Call(auto, "ExitApp"); }
         }
 
         [Fact]
@@ -69,13 +72,16 @@ namespace TalriZa.Tests
             H.Call(typeof(History), "Load");
             var app = new TrayApp(true, new EventWaitHandle(false, EventResetMode.AutoReset));
             var tray = H.Get<NotifyIcon>(app, "tray");
-            H.Call(app, "WarnCheck");
-            Assert.True(H.Pump(() => tray.BalloonTipTitle == "TalriZa: Hohe CPU-Last"));
-            tray.BalloonTipTitle = "";
-            H.Call(app, "WarnCheck");
-            H.Pump(() => false, 500);
-            Assert.Equal("", tray.BalloonTipTitle);
-            H.Call(app, "ExitApp");
+            try
+            {
+                H.Call(app, "WarnCheck");
+                Assert.True(H.Pump(() => tray.BalloonTipTitle == "TalriZa: Hohe CPU-Last"));
+                tray.BalloonTipTitle = "";
+                H.Call(app, "WarnCheck");
+                H.Pump(() => false, 500);
+                Assert.Equal("", tray.BalloonTipTitle);
+            }
+            finally { H.Call(app, "ExitApp"); }
         }
 
         [Fact]
