@@ -37,7 +37,8 @@ namespace TalriZa.Tests
         {
             var f = new MainForm();
             f.ShowNearTray();
-            if (admin) Call(f, "SetAdmin", true);
+            // As DoLogin does: the session lasts 10 minutes, or the panel's timer logs out at its next tick.
+            if (admin) { Set(f, "authUntil", DateTime.Now.AddMinutes(10)); Call(f, "SetAdmin", true); }
             return f;
         }
 
