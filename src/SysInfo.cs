@@ -56,12 +56,9 @@ namespace TalriZa
         {
             try
             {
-                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
-                {
-                    if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                foreach (NetworkInterface ni in Active())
                     foreach (UnicastIPAddressInformation a in ni.GetIPProperties().UnicastAddresses)
                         if (a.Address.AddressFamily == AddressFamily.InterNetwork) return a.Address.ToString();
-                }
             }
             catch { }
             return null;
@@ -134,14 +131,20 @@ namespace TalriZa
             rx = tx = 0;
             try
             {
-                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+                foreach (NetworkInterface ni in Active())
                 {
-                    if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
                     IPv4InterfaceStatistics st = ni.GetIPv4Statistics();
                     rx += st.BytesReceived; tx += st.BytesSent;
                 }
             }
             catch { }
+        }
+
+        /// <summary>Aktive Netzwerkkarten ohne Loopback</summary>
+        static IEnumerable<NetworkInterface> Active()
+        {
+            foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+                if (ni.OperationalStatus == OperationalStatus.Up && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback) yield return ni;
         }
 
         public static string GB(double v) { return v.ToString(v < 100 ? "0.0" : "0") + " GB"; }

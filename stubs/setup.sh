@@ -54,9 +54,10 @@ if [ ! -f /etc/talriza-stub/server.crt ]; then
 fi
 grep -q "talriza.example" /etc/hosts || echo "127.0.0.1 talriza.example" >> /etc/hosts
 cert-sync --quiet --user /etc/talriza-stub/server.crt >/dev/null 2>&1 || true
-if ! python3 -c "import socket; socket.create_connection(('127.0.0.1', 443), 1)" 2>/dev/null; then
+server_up() { python3 -c "import socket; socket.create_connection(('127.0.0.1', 443), 1)" 2>/dev/null; }
+if ! server_up; then
   nohup python3 stubs/server.py "$TALRIZA_SERVER_DIR" /etc/talriza-stub/server.crt /etc/talriza-stub/server.key >/dev/null 2>&1 &
-  for i in $(seq 50); do python3 -c "import socket; socket.create_connection(('127.0.0.1', 443), 1)" 2>/dev/null && break; sleep 0.2; done
+  for i in $(seq 50); do server_up && break; sleep 0.2; done
 fi
 
 if [ -z "$DISPLAY" ]; then
