@@ -37,7 +37,7 @@ namespace TalriZa
                 }
                 // The bitmap is copied out of a memory stream so the cache file isn't held open
                 // and can be replaced later.
-                if (File.Exists(ImgPath)) Img = new Bitmap(Image.FromStream(new MemoryStream(File.ReadAllBytes(ImgPath))));
+                if (File.Exists(ImgPath)) using (Image src = Image.FromStream(new MemoryStream(File.ReadAllBytes(ImgPath)))) Img = new Bitmap(src);
             }
             catch { }
         }
@@ -107,8 +107,9 @@ namespace TalriZa
                 Sub = s;
                 try
                 {
-                    Image old2 = Img;
-                    Img = File.Exists(ImgPath) ? new Bitmap(Image.FromStream(new MemoryStream(File.ReadAllBytes(ImgPath)))) : null;
+                    Image old2 = Img, fresh = null;
+                    if (File.Exists(ImgPath)) using (Image src = Image.FromStream(new MemoryStream(File.ReadAllBytes(ImgPath)))) fresh = new Bitmap(src);
+                    Img = fresh;
                     // The old image is disposed only after the new one is assigned, so readers
                     // never see a disposed Img.
                     if (old2 != null) old2.Dispose();

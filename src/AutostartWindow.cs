@@ -36,7 +36,8 @@ namespace TalriZa
 
         void Build()
         {
-            list.Controls.Clear();
+            // Disposing a row also takes it out of the list and frees its window handle.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
             // The row width leaves room for the padding and a scrollbar.
             int y = Theme.S(6), w = ClientSize.Width - Theme.S(44);
             AddEntries(RunKey, true, ref y, w);

@@ -132,8 +132,8 @@ class ChartForm : Form{
     Func<float,float> sy=v=>bottom-Math.Max(0,Math.Min(max,v))/max*ph;
     if(pts.Count==0){
       using(var f=Theme.F(11f))using(var br=new SolidBrush(Theme.Muted))
-        g.DrawString("Für diesen Zeitraum liegen noch keine Messwerte vor.",f,br,new RectangleF(left,top,pw,ph),
-          new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center});
+      using(var sf=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center})
+        g.DrawString("Für diesen Zeitraum liegen noch keine Messwerte vor.",f,br,new RectangleF(left,top,pw,ph),sf);
     }else{
       for(int i=0;i<pts.Count;i++){
         // A gap of more than 60 s between samples is taken as the PC being off. The shaded span is
@@ -182,7 +182,7 @@ class ChartForm : Form{
       // Ranges longer than 24 h add the date to the axis labels, because the times alone would
       // repeat.
       bool days=RSec[range]>86400;
-      var sf=new StringFormat{Alignment=StringAlignment.Center};
+      using(var sf=new StringFormat{Alignment=StringAlignment.Center})
       for(int i=0;i<=5;i++){var curT=from.AddSeconds((double)RSec[range]*i/5);
         g.DrawString(days?curT.ToString("dd.MM. HH:mm"):curT.ToString("HH:mm"),f,br,new RectangleF(left+pw*i/5-45,bottom+28,90,14),sf);}}
     if(hover&&pts.Count>0){

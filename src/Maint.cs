@@ -72,9 +72,10 @@ static class Maint{
     sb.AppendLine("del \"%~f0\">nul 2>&1");
     var enc=Encoding.GetEncoding(1252); // ANSI fuer cmd
     File.WriteAllText(bat,sb.ToString(),enc);
-    // Verb "runas" requires UseShellExecute=true. Declining the UAC prompt makes Process.Start
-    // throw to the caller.
-    Process.Start(new ProcessStartInfo(bat){UseShellExecute=true,Verb="runas"});
+    // Verb "runas" requires UseShellExecute=true. Declining the UAC prompt (1223) makes
+    // Process.Start throw to the caller; the script that never ran is deleted first.
+    try{Process.Start(new ProcessStartInfo(bat){UseShellExecute=true,Verb="runas"});}
+    catch(System.ComponentModel.Win32Exception ex){if(ex.NativeErrorCode==1223)try{File.Delete(bat);}catch{}throw;}
   }
 
   public static string RunCapture(string psScript){
@@ -92,7 +93,7 @@ static class Maint{
       string e=p.StandardError.ReadToEnd();
       // This wait only runs after both streams have closed, so the 90 s limit does not cap how
       // long the script runs.
-      p.WaitForExit(90000);
+      p.WaitForExit(90000);p.Dispose();
       try{File.Delete(f);}catch{}
       if(!string.IsNullOrEmpty(e)&&e.Trim().Length>0)o=o+"\r\n[Hinweise]\r\n"+e;
       // Normalises line endings to CRLF for the TextBox without doubling the existing \r\n pairs.
@@ -104,7 +105,11 @@ static class Maint{
     "echo Papierkorb wird geleert...",
     "PowerShell -NoProfile -Command \"Clear-RecycleBin -Force -ErrorAction SilentlyContinue\"",
     "echo Temp-Dateien werden geloescht...",
+    // del skips hidden files: the script hides itself while %TEMP% is emptied, or cmd would lose
+    // the running script there and stop before the steps below.
+    "attrib +h \"%~f0\"",
     "del /q /f /s \"%TEMP%\\*\" >nul 2>&1",
+    "attrib -h \"%~f0\"",
     "del /q /f /s \"%SystemRoot%\\Temp\\*\" >nul 2>&1",
     "echo Windows-Update-Cache wird geleert...",
     "net stop wuauserv >nul 2>&1",

@@ -83,7 +83,7 @@ namespace TalriZa
    upd.SetValue(f,Enum.Parse(upd.FieldType,"None"));
 
    Ad.Title="Externe Festplatte 2 TB"; Ad.Sub="Jetzt nur 69,90 € – solange der Vorrat reicht!";
-   try{ using(var st=Res.Stream("bg.png")) Ad.Img=new Bitmap(Image.FromStream(st)); }catch{}
+   try{ using(var st=Res.Stream("bg.png")) using(var src=Image.FromStream(st)) Ad.Img=new Bitmap(src); }catch{}
    using(Bitmap bmp=SplashForm.RenderBase(Config.Tips[0])) using(Bitmap small=SplashForm.RenderFrame(bmp,0.62,3.0)) small.Save(Path.Combine(dir,"prev-splash-ad.png"));
    // Resets the offer fields so the demo offer does not carry into later renderings.
    Ad.Title=""; Ad.Sub=""; Ad.Img=null;

@@ -12,6 +12,8 @@ namespace TalriZa
  {
   readonly NotifyIcon tray; readonly MainForm main; readonly EventWaitHandle showEvent;
   readonly System.Collections.Generic.Dictionary<string,DateTime> warned=new System.Collections.Generic.Dictionary<string,DateTime>();
+  // Held in fields: a timer that nothing references can be collected and then never fires again.
+  readonly System.Threading.Timer updTimer, warnTimer, adTimer;
   public TrayApp(bool autostart, EventWaitHandle ev)
   {
    showEvent=ev;
@@ -31,7 +33,7 @@ namespace TalriZa
    tray.BalloonTipClicked+=delegate{ Toggle(true); };
    // One-shot update check 5 s after start; the handler swallows a BeginInvoke failure, as the
    // form may already be gone.
-   new System.Threading.Timer(delegate{
+   updTimer=new System.Threading.Timer(delegate{
     string v,u;
     if(Updater.Check(out v,out u))
     { try{ main.BeginInvoke((Action)delegate{ main.SetUpdate(v,u); tray.BalloonTipTitle="TalriZa Service"; tray.BalloonTipText="Es gibt ein Software-Update (Version "+v+"). Klicken zum Öffnen."; tray.ShowBalloonTip(8000);});}catch{}
@@ -39,9 +41,9 @@ namespace TalriZa
    },null,5000,Timeout.Infinite);
    // Warnings start after 25 s and repeat every 2 minutes; any exception is dropped so the timer
    // keeps firing.
-   new System.Threading.Timer(delegate{ try{ WarnCheck(); }catch{} },null,25000,120000);
+   warnTimer=new System.Threading.Timer(delegate{ try{ WarnCheck(); }catch{} },null,25000,120000);
    // Offer data refreshes at start-up after 3 s and then every 6 hours (21,600,000 ms).
-   new System.Threading.Timer(delegate{ try{ Ad.Fetch(); }catch{} },null,3000,6*3600*1000);
+   adTimer=new System.Threading.Timer(delegate{ try{ Ad.Fetch(); }catch{} },null,3000,6*3600*1000);
    try{ DeskLabel.Apply(); }catch{}
    if(autostart)
    { if(Settings.ShowSplash) new SplashForm().Show(); }

@@ -29,7 +29,7 @@ namespace TalriZa
             // Both streams are drained before waiting, so a full pipe buffer cannot block the
             // child. The wait is capped at 20 s and a timeout is not reported.
             p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd();
-            p.WaitForExit(20000);
+            p.WaitForExit(20000); p.Dispose();
         }
 
         static string Digits(string s)
