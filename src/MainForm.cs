@@ -83,7 +83,7 @@ namespace TalriZa {
             hasTemp = temp >= 0;
             tipIdx = rnd.Next(Config.Tips.Length);
             SysInfo.CpuLoad();
-            Refresh2();
+            RefreshValues();
 
             // Höhe anhand des Inhalts
             yInfo = 164;
@@ -262,7 +262,7 @@ namespace TalriZa {
             Controls.Add(bUpdLogin);
 
             timer.Interval = 2000;
-            timer.Tick += (s, e) => { Refresh2();
+            timer.Tick += (s, e) => { RefreshValues();
                 if (++tipTicks >= 4) { tipTicks = 0; tipIdx = (tipIdx + 1) % Config.Tips.Length; }
                 // Sperrung aktualisieren + Service-Bereich nach Zeit abmelden
                 if (Auth.LockSeconds > 0) loginMsg = "Zu viele Versuche – bitte " + Auth.LockSeconds + " s warten.";
@@ -281,7 +281,7 @@ namespace TalriZa {
         }
 
         /// <summary>Systemwerte aktualisieren.</summary>
-        void Refresh2() {
+        void RefreshValues() {
             ip = SysInfo.Ip();
             uptime = SysInfo.Uptime();
             cpu = SysInfo.CpuLoad();
@@ -310,7 +310,7 @@ namespace TalriZa {
             if (Height > wa.Height) y = wa.Top;
             Location = new Point(x, y);
             if (admin && DateTime.Now > authUntil) SetAdmin(false);
-            Refresh2();
+            RefreshValues();
             SysInfo.CpuLoad();        // Messstart für den ersten Messpunkt
             Show();
             Activate();
