@@ -178,36 +178,9 @@ namespace TalriZa {
             bRepair.Click += (s, e) => Elevated("Windows-Reparatur", Maint.RepairLines);
             bNet.Click += (s, e) => Elevated("Netzwerk reparieren", Maint.NetLines);
             bAutostart.Click += (s, e) => OpenAutostart();
-            bCheck.Click += (s, e) => OpenReport("Schnelltest",
-                "$ErrorActionPreference='SilentlyContinue'\n" +
-                "Write-Output '=== Festplatten (Gesundheit) ==='\n" +
-                "Get-PhysicalDisk | Select-Object FriendlyName,MediaType,HealthStatus,OperationalStatus,@{N='GB';E={[math]::Round($_.Size/1GB)}} | Format-Table -AutoSize | Out-String\n" +
-                "Write-Output '=== Akku ==='\n" +
-                "$b = Get-CimInstance Win32_Battery\n" +
-                "if ($b) {\n" +
-                "  Write-Output (\"Ladung: $($b.EstimatedChargeRemaining) %   Status: $($b.Status)\")\n" +
-                "  $full = (Get-CimInstance -Namespace root/wmi -ClassName BatteryFullChargedCapacity).FullChargedCapacity\n" +
-                "  $des  = (Get-CimInstance -Namespace root/wmi -ClassName BatteryStaticData).DesignedCapacity\n" +
-                "  $cyc  = (Get-CimInstance -Namespace root/wmi -ClassName BatteryCycleCount).CycleCount\n" +
-                "  if ($des -and $full) { $wear=[math]::Round((1-($full/$des))*100,1); Write-Output (\"Design-Kapazitaet: $des mWh   Aktuell voll: $full mWh   Verschleiss: $wear %\") }\n" +
-                "  if ($cyc) { Write-Output (\"Ladezyklen: $cyc\") }\n" +
-                "  Write-Output 'Tipp: Ausfuehrlicher Verlauf ueber den Button Akku-Bericht.'\n" +
-                "} else { 'Kein Akku gefunden (Desktop-PC).' }\n" +
-                "Write-Output ''\n" +
-                "Write-Output '=== Arbeitsspeicher ==='\n" +
-                "$os = Get-CimInstance Win32_OperatingSystem\n" +
-                "$tot=[math]::Round($os.TotalVisibleMemorySize/1MB,1); $free=[math]::Round($os.FreePhysicalMemory/1MB,1)\n" +
-                "Write-Output (\"Gesamt: $tot GB   Frei: $free GB   Belegt: $([math]::Round($tot-$free,1)) GB\")\n" +
-                "Write-Output ''\n" +
-                "Write-Output '=== Autostart-Programme ==='\n" +
-                "Get-CimInstance Win32_StartupCommand | Select-Object Name,Location,Command | Format-Table -AutoSize | Out-String");
+            bCheck.Click += (s, e) => OpenReport("Schnelltest", Maint.DiagScript);
             bBattery.Click += (s, e) => BatteryReport();
-            bErrors.Click += (s, e) => OpenReport("Letzte Fehler",
-                "$ErrorActionPreference='SilentlyContinue'\n" +
-                "Write-Output '=== Letzte System-Fehler und -Warnungen ==='\n" +
-                "Get-WinEvent -FilterHashtable @{LogName='System';Level=1,2,3} -MaxEvents 20 | Select-Object @{N='Zeit';E={$_.TimeCreated}},Id,@{N='Stufe';E={$_.LevelDisplayName}},@{N='Quelle';E={$_.ProviderName}},@{N='Text';E={($_.Message -split \"`n\")[0]}} | Format-Table -AutoSize -Wrap | Out-String -Width 170\n" +
-                "Write-Output '=== Letzte Anwendungs-Fehler ==='\n" +
-                "Get-WinEvent -FilterHashtable @{LogName='Application';Level=1,2} -MaxEvents 20 | Select-Object @{N='Zeit';E={$_.TimeCreated}},Id,@{N='Quelle';E={$_.ProviderName}},@{N='Text';E={($_.Message -split \"`n\")[0]}} | Format-Table -AutoSize -Wrap | Out-String -Width 170");
+            bErrors.Click += (s, e) => OpenReport("Letzte Fehler", Maint.EventScript);
             pgWartung.AddRange(new Control[] { bClean, bRepair, bNet, bAutostart, bCheck, bBattery, bErrors });
 
             // Seite „Downloads"
