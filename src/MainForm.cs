@@ -97,7 +97,7 @@ namespace TalriZa {
             yHelp = yBottomAct - 20 - 56;
             yWall = yHelp - 8 - 40;
             adminStatusY = yBottomAct - 10 - 30;
-            ClientSize = new Size(Theme.S(440), Theme.S(H));
+            ClientSize = new Size(Theme.S(Wd), Theme.S(H));
 
             // Anmeldung
             pw = new TextBox {
@@ -244,7 +244,7 @@ namespace TalriZa {
         }
 
         protected override CreateParams CreateParams {
-            get { CreateParams cp = base.CreateParams; cp.ClassStyle |= 0x00020000; cp.ExStyle |= 0x00000080; return cp; }
+            get { CreateParams cp = base.CreateParams; cp.ClassStyle |= 0x00020000; cp.ExStyle |= Native.WS_EX_TOOLWINDOW; return cp; }
         }
 
         protected override void OnHandleCreated(EventArgs e) {
@@ -673,7 +673,7 @@ namespace TalriZa {
                         using (var p = Theme.Round(new RectangleF(14, ry - 2, Wd - 28, 24f), 6))
                             g.FillPath(fb, p);
                     g.DrawString(rows[i][0], kf, kb, 22, ry + 1);
-                    g.DrawString(rows[i][1] ?? "–", i == 0 ? vf : vf, vb,
+                    g.DrawString(rows[i][1] ?? "–", vf, vb,
                         new RectangleF(120, ry + 1, Wd - 142, 20), sf);
                     ry += 24f;
                 }
@@ -682,10 +682,9 @@ namespace TalriZa {
             // Auslastungen
             SectionTitle(g, "Auslastung", yLoad);
             using (Font hint = Theme.F(8f)) {
-                float yl = yLoad;
                 using (var hb = new SolidBrush(Theme.Cyan))
                     g.DrawString("Klick öffnet den Verlauf", hint, hb,
-                        new RectangleF(20, yl, Wd - 40, 14), new StringFormat { Alignment = StringAlignment.Far });
+                        new RectangleF(20, yLoad, Wd - 40, 14), new StringFormat { Alignment = StringAlignment.Far });
             }
             float cy = yLoad + 26;
             Bar(g, cy, "Prozessor", cpu >= 0 ? cpu.ToString("0") + " %" : "–", cpu, "cpu", "Prozessor"); cy += 42;
@@ -805,8 +804,7 @@ namespace TalriZa {
 
         bool OverTip(Point p) {
             if (upd == UpdState.None || upd == UpdState.Downloading || updRect.IsEmpty) return false;
-            float y = p.Y / Theme.K;
-            return updRect.Contains(p.X / Theme.K, y);
+            return updRect.Contains(p.X / Theme.K, p.Y / Theme.K);
         }
 
         // ----- Update -----
