@@ -110,8 +110,8 @@ class ChartForm : Form{
         rangeRects.Add(new Rectangle(Theme.S(rx),Theme.S(ry),Theme.S(rw),Theme.S(rh)));
         rx+=rw+7;
       }
-    const float left=46f;float top=96f,by=W-20,bottom=H-54;
-    float pw=by-left,ph=bottom-top;
+    const float left=46f;float top=96f,right=W-20,bottom=H-54;
+    float pw=right-left,ph=bottom-top;
     using(var f=Theme.F(8f))using(var br=new SolidBrush(Theme.Muted))
       g.DrawString((thr>0?"Rot = kritisch (ab "+thr.ToString("0")+unit+")    ·    ":"")+"graue Fläche = PC war aus / keine Daten",f,br,left,top-18);
     float max=cmax;
@@ -119,13 +119,13 @@ class ChartForm : Form{
     // divides by zero.
     if(max<=0){float md=1;foreach(var p in pts)md=Math.Max(md,p.Value);max=NiceMax(md);}
     using(var gp=new Pen(Color.FromArgb(28,255,255,255)))using(var f=Theme.F(8f))using(var br=new SolidBrush(Theme.Muted)){
-      for(int i=0;i<=4;i++){float y=top+ph*i/4f;g.DrawLine(gp,left,y,by,y);
+      for(int i=0;i<=4;i++){float y=top+ph*i/4f;g.DrawLine(gp,left,y,right,y);
         g.DrawString(FmtVal(max*(4-i)/4f)+(unit=="%" ? "%":""),f,br,6,y-7);}}
     if(thr>0){
       using(var tp=new Pen(Color.FromArgb(120,235,80,80),1f){DashStyle=DashStyle.Dash}){
         // thr is only drawn when positive, and then cmax is 100, so the dashed line sits inside
         // the plot area.
-        float ty=bottom-ph*thr/max;g.DrawLine(tp,left,ty,by,ty);}}
+        float ty=bottom-ph*thr/max;g.DrawLine(tp,left,ty,right,ty);}}
     var from=DateTime.Now.AddSeconds(-RSec[range]);
     Func<DateTime,float> sx=t=>left+(float)((t-from).TotalSeconds/RSec[range])*pw;
     // Values are clamped to 0..max so that spikes above a fixed cmax do not draw outside the plot.
@@ -173,8 +173,8 @@ class ChartForm : Form{
       foreach(var p in pts){mn=Math.Min(mn,p.Value);mx=Math.Max(mx,p.Value);sum+=p.Value;}
       float avg=sum/pts.Count,last=pts[pts.Count-1].Value;
       using(var f=Theme.FS(21f))using(var br=new SolidBrush(thr>0?Theme.LoadColor(last):Theme.Cyan))
-      {string s=FmtVal(last)+unit;var sz=g.MeasureString(s,f);g.DrawString(s,f,br,by-sz.Width,8);}
-      using(var f=Theme.F(8.5f))using(var br=new SolidBrush(Theme.Muted))g.DrawString("aktuell",f,br,by-42,40);
+      {string s=FmtVal(last)+unit;var sz=g.MeasureString(s,f);g.DrawString(s,f,br,right-sz.Width,8);}
+      using(var f=Theme.F(8.5f))using(var br=new SolidBrush(Theme.Muted))g.DrawString("aktuell",f,br,right-42,40);
       using(var f=Theme.F(9f))using(var br=new SolidBrush(Theme.Muted))
         g.DrawString("Ø "+FmtVal(avg)+unit+"    Min "+FmtVal(mn)+unit+"    Max "+FmtVal(mx)+unit+"    "+pts.Count+" Messungen",f,br,left,bottom+10);
     }
@@ -187,7 +187,7 @@ class ChartForm : Form{
         g.DrawString(days?curT.ToString("dd.MM. HH:mm"):curT.ToString("HH:mm"),f,br,new RectangleF(left+pw*i/5-45,bottom+28,90,14),sf);}}
     if(hover&&pts.Count>0){
       float px=hx/Theme.K,py=hy/Theme.K;
-      if(px>=left&&px<=by&&py>=top-8&&py<=bottom+8){
+      if(px>=left&&px<=right&&py>=top-8&&py<=bottom+8){
         // Converts the mouse x back into a time, then searches linearly for the nearest sample.
         double secs=RSec[range]*(px-left)/pw;
         DateTime curT=from.AddSeconds(secs);
@@ -200,9 +200,9 @@ class ChartForm : Form{
         // box says "keine Daten" but still shows the nearest sample's time.
         bool hit=best<=90;
         if(hit){
-          float by2=sy(pts[bi].Value);
-          using(var db=new SolidBrush(Theme.Cyan))g.FillEllipse(db,bx-4,by2-4,8,8);
-          using(var wb=new SolidBrush(Color.White))g.FillEllipse(wb,bx-1.6f,by2-1.6f,3.2f,3.2f);
+          float by=sy(pts[bi].Value);
+          using(var db=new SolidBrush(Theme.Cyan))g.FillEllipse(db,bx-4,by-4,8,8);
+          using(var wb=new SolidBrush(Color.White))g.FillEllipse(wb,bx-1.6f,by-1.6f,3.2f,3.2f);
         }
         string tag=RSec[range]<=3600?pts[bi].Key.ToString("HH:mm:ss"):RSec[range]<=86400?pts[bi].Key.ToString("HH:mm"):pts[bi].Key.ToString("dd.MM. HH:mm");
         string valTxt=hit?FmtVal(pts[bi].Value)+unit:"keine Daten";
@@ -211,7 +211,7 @@ class ChartForm : Form{
           float boxH=42;
           // The tooltip flips to the left of the guide line when it would overflow the right edge,
           // and is clamped so it never starts left of the plot.
-          float boxX=bx+12;if(boxX+bw>by)boxX=bx-12-bw;if(boxX<left)boxX=left;
+          float boxX=bx+12;if(boxX+bw>right)boxX=bx-12-bw;if(boxX<left)boxX=left;
           float boxY=top+6;
           using(var p=Theme.Round(new RectangleF(boxX,boxY,bw,boxH),7)){
             using(var bg=new SolidBrush(Color.FromArgb(240,16,28,50)))g.FillPath(bg,p);
