@@ -138,7 +138,7 @@ class ChartForm : Form{
       for(int i=0;i<pts.Count;i++){
         // A gap of more than 60 s between samples is taken as the PC being off. The shaded span is
         // at least 1 px wide so that short gaps stay visible.
-        if(i>0&&(pts[i].Key-pts[i-1].Key).TotalSeconds>60)
+        if(i>0&&(pts[i].Key-pts[i-1].Key).TotalSeconds>History.GapSec)
           using(var gb=new SolidBrush(Color.FromArgb(24,150,160,180)))
             g.FillRectangle(gb,sx(pts[i-1].Key),top,Math.Max(1,sx(pts[i].Key)-sx(pts[i-1].Key)),ph);
         if(thr>0&&pts[i].Value>=thr){
@@ -153,7 +153,7 @@ class ChartForm : Form{
       // Running to i==Count flushes the final segment. Segments break at the same 60 s gaps, so
       // lines never bridge the grey areas.
       for(int i=1;i<=pts.Count;i++){
-        bool brk=i==pts.Count||(pts[i].Key-pts[i-1].Key).TotalSeconds>60;
+        bool brk=i==pts.Count||(pts[i].Key-pts[i-1].Key).TotalSeconds>History.GapSec;
         if(!brk)continue;
         var seg=new List<PointF>();
         for(int j=segStart;j<i;j++)seg.Add(new PointF(sx(pts[j].Key),sy(pts[j].Value)));
