@@ -73,7 +73,7 @@ namespace TalriZa
                 for (int i = 0; i < n; i++)
                 {
                     Rectangle d = new Rectangle(startX + i * gap - ds / 2, py - ds / 2, ds, ds);
-                    g.FillEllipse(i == Page ? (Brush)onB : offB, d);
+                    g.FillEllipse(i == Page ? onB : offB, d);
                     // The hit area is 5 px wider and 7 px taller than the dot on each side, so
                     // small dots are still easy to click.
                     dotRects.Add(new Rectangle(d.X - Theme.S(5), d.Y - Theme.S(7), ds + Theme.S(10), ds + Theme.S(14)));

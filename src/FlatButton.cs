@@ -135,14 +135,13 @@ namespace TalriZa
                 }
                 else
                 {
-                    float sz = iconSize;
-                    RectangleF tile = new RectangleF(Theme.S(12), (Height - sz) / 2f, sz, sz);
+                    RectangleF tile = new RectangleF(Theme.S(12), (Height - iconSize) / 2f, iconSize, iconSize);
                     using (GraphicsPath gp = Theme.Round(tile, Theme.S(8)))
                     using (SolidBrush tb = new SolidBrush(Primary || OrangeStyle ? Color.FromArgb(45, 0, 0, 0) : Color.FromArgb(10, 255, 255, 255)))
                         g.FillPath(tb, gp);
                     // The glyph is inset 24% from each side, which leaves 52% of the tile; a 40px
                     // tile gives about a 20.8px glyph.
-                    RectangleF ir = RectangleF.Inflate(tile, -sz * 0.24f, -sz * 0.24f);
+                    RectangleF ir = RectangleF.Inflate(tile, -iconSize * 0.24f, -iconSize * 0.24f);
                     // A named icon takes precedence over every built-in glyph except Picture,
                     // which is handled before this branch.
                     if (IconName != null)
