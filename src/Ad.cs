@@ -107,12 +107,12 @@ namespace TalriZa
                 Sub = s;
                 try
                 {
-                    Image old2 = Img, fresh = null;
+                    Image oldImg = Img, fresh = null;
                     if (File.Exists(ImgPath)) using (Image src = Image.FromStream(new MemoryStream(File.ReadAllBytes(ImgPath)))) fresh = new Bitmap(src);
                     Img = fresh;
                     // The old image is disposed only after the new one is assigned, so readers
                     // never see a disposed Img.
-                    if (old2 != null) old2.Dispose();
+                    if (oldImg != null) oldImg.Dispose();
                 }
                 catch { }
             }
