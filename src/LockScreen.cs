@@ -33,11 +33,11 @@ namespace TalriZa
                     k.SetValue("LockScreenImage", jpg, RegistryValueKind.String);
                 // Sets the same path in both the policy key and the PersonalizationCSP key; Reset
                 // removes all four values again.
-                using (RegistryKey k2 = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\PersonalizationCSP"))
+                using (RegistryKey csp = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\PersonalizationCSP"))
                 {
-                    k2.SetValue("LockScreenImageStatus", 1, RegistryValueKind.DWord);
-                    k2.SetValue("LockScreenImagePath", jpg, RegistryValueKind.String);
-                    k2.SetValue("LockScreenImageUrl", jpg, RegistryValueKind.String);
+                    csp.SetValue("LockScreenImageStatus", 1, RegistryValueKind.DWord);
+                    csp.SetValue("LockScreenImagePath", jpg, RegistryValueKind.String);
+                    csp.SetValue("LockScreenImageUrl", jpg, RegistryValueKind.String);
                 }
                 MessageBox.Show("Der Hintergrund des Windows-Anmeldebildschirms wurde gesetzt.\n\nSichtbar nach dem nächsten Sperren (Windows-Taste + L) oder nach einem Neustart.",
                     "TalriZa Service", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -54,8 +54,8 @@ namespace TalriZa
             {
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\Personalization", true))
                     if (k != null) k.DeleteValue("LockScreenImage", false);
-                using (RegistryKey k2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\PersonalizationCSP", true))
-                    if (k2 != null) { k2.DeleteValue("LockScreenImageStatus", false); k2.DeleteValue("LockScreenImagePath", false); k2.DeleteValue("LockScreenImageUrl", false); }
+                using (RegistryKey csp = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\PersonalizationCSP", true))
+                    if (csp != null) { csp.DeleteValue("LockScreenImageStatus", false); csp.DeleteValue("LockScreenImagePath", false); csp.DeleteValue("LockScreenImageUrl", false); }
                 // Failure to delete the file doesn't stop the success message once the registry
                 // values are gone.
                 try { string jpg = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TalriZa", "lockscreen.jpg"); if (File.Exists(jpg)) File.Delete(jpg); } catch { }
